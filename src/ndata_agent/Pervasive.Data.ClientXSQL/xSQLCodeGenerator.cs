@@ -235,7 +235,7 @@ namespace Sage.Data.Pervasive
 					valueCode += string.Format("insertValues.Add(\"{0}\",({2}){1});\r\n",_sourceProcedure.FieldNames[i],fieldValue, fieldInfo.DataType.ToString() );
 			}
 
-			AddMethodText(method, "xSQL.insertprocedure.txt", new object[] {_sourceProcedure.GetParameterFromTableParameter(_sourceProcedure.TableNames[0]), valueCode, _sourceProcedure.WhereClause, GetParameterHash()});
+			AddMethodText(method, "xSQL.insertprocedure.txt", new object[] {_sourceProcedure.GetParameterFromTableParameter(_sourceProcedure.TableNames[0].ToString()), valueCode, _sourceProcedure.WhereClause, GetParameterHash()});
 
 		}
 
@@ -267,7 +267,7 @@ namespace Sage.Data.Pervasive
 
 					fieldValue = fieldValue.Replace("''", "'");
 
-					ITSFieldInfo sourceFieldInfo = _dbConnection.GetFieldObject(_sourceProcedure.GetTemplateFromTableParameter(_sourceProcedure.TableNames[0]),_sourceProcedure.FieldValues[i].ToString());
+					ITSFieldInfo sourceFieldInfo = _dbConnection.GetFieldObject(_sourceProcedure.GetTemplateFromTableParameter(_sourceProcedure.TableNames[0].ToString()),_sourceProcedure.FieldValues[i].ToString());
 					if (sourceFieldInfo != null)
 					{
 						string xmldefinition = sourceFieldInfo.GetXml();
@@ -285,23 +285,23 @@ namespace Sage.Data.Pervasive
 						valueCode += string.Format("updateValues.Add(\"{0}\",({2}){1});\r\n",_sourceProcedure.FieldNames[i],fieldValue, fieldInfo.DataType.ToString() );
 			}
 
-			AddMethodText(method, "xSQL.updateprocedure.txt", new object[] {_sourceProcedure.GetParameterFromTableParameter(_sourceProcedure.TableNames[0]), valueCode, _sourceProcedure.WhereClause, GetParameterHash()});
+			AddMethodText(method, "xSQL.updateprocedure.txt", new object[] {_sourceProcedure.GetParameterFromTableParameter(_sourceProcedure.TableNames[0].ToString()), valueCode, _sourceProcedure.WhereClause, GetParameterHash()});
 		}
 
 		private void AddDeleteCode(CodeMemberMethod method)
 		{
-			AddMethodText(method, "xSQL.deleteprocedure.txt", new object[] {_sourceProcedure.GetParameterFromTableParameter(_sourceProcedure.TableNames[0]), _sourceProcedure.WhereClause, GetParameterHash()});
+			AddMethodText(method, "xSQL.deleteprocedure.txt", new object[] {_sourceProcedure.GetParameterFromTableParameter(_sourceProcedure.TableNames[0].ToString()), _sourceProcedure.WhereClause, GetParameterHash()});
 
 		}
 
 		private ITSFieldInfo GetVerifiedFieldInfo( int fieldIndex )
 		{
-			ITSFieldInfo fieldInfo = _dbConnection.GetFieldObject(_sourceProcedure.GetTemplateFromTableParameter(_sourceProcedure.TableNames[0]), _sourceProcedure.FieldNames[fieldIndex].ToString());
+			ITSFieldInfo fieldInfo = _dbConnection.GetFieldObject(_sourceProcedure.GetTemplateFromTableParameter(_sourceProcedure.TableNames[0].ToString()), _sourceProcedure.FieldNames[fieldIndex].ToString());
 			
 			if (fieldInfo == null)
 			{
 				_sourceProcedure.Valid = false;
-				_sourceProcedure.ErrorList.Add( string.Format("Unable to locate field {0} in database table {1}.", _sourceProcedure.FieldNames[fieldIndex].ToString(), _sourceProcedure.GetTemplateFromTableParameter(_sourceProcedure.TableNames[0]) ) );
+				_sourceProcedure.ErrorList.Add( string.Format("Unable to locate field {0} in database table {1}.", _sourceProcedure.FieldNames[fieldIndex].ToString(), _sourceProcedure.GetTemplateFromTableParameter(_sourceProcedure.TableNames[0].ToString()) ) );
 				throw new xSQLCodeGeneratorException("Field not found.");
 			}
 
