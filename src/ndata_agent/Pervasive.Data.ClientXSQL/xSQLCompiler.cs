@@ -92,7 +92,7 @@ namespace Sage.Data.Pervasive
 
 			CompilerResults results = csCompiler.CompileAssemblyFromSource(prms, fullClass);
 
-			if (results.Errors.Count > 0)
+			if (results.Errors.HasErrors)
 			{
 				string errorMessages = "";
 				foreach (CompilerError ce in results.Errors)
