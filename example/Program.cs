@@ -99,12 +99,16 @@ namespace xSQLExample
 			DataSet result = procedure.Execute(parameters) as DataSet;
 			Console.WriteLine("Records affected: {0}", parameters[count + 1]);
 
+			// The database as it is then, in the form of its file: with its schema, which shows a new file
 			if (result == null)
 			{
-				result = database;
+				database.WriteXml(Console.Out, XmlWriteMode.WriteSchema);
+			}
+			else
+			{
+				result.WriteXml(Console.Out);
 			}
 
-			result.WriteXml(Console.Out);
 			Console.WriteLine();
 		}
 	}
