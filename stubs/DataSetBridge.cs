@@ -78,21 +78,26 @@ namespace Sage.Data.Pervasive
 
 		public int Update(string tableName, Hashtable updateValues, string whereClause, Hashtable parameterHash)
 		{
+			// The fields whose values are copied from another field, read once for all rows
+			Hashtable sourceFields = new Hashtable();
+			foreach (DictionaryEntry entry in updateValues)
+			{
+				string text = entry.Value as string;
+				if (text != null && text.StartsWith(FieldValuePrefix))
+				{
+					XmlDocument field = new XmlDocument();
+					field.LoadXml(text.Substring(FieldValuePrefix.Length));
+					sourceFields[entry.Key] = field.DocumentElement.GetAttribute("name");
+				}
+			}
+
 			DataRow[] rows = GetTable(tableName, parameterHash).Select(Bind(whereClause, parameterHash));
 			foreach (DataRow row in rows)
 			{
 				foreach (DictionaryEntry entry in updateValues)
 				{
-					object value = entry.Value;
-					string text = value as string;
-					if (text != null && text.StartsWith(FieldValuePrefix))
-					{
-						XmlDocument field = new XmlDocument();
-						field.LoadXml(text.Substring(FieldValuePrefix.Length));
-						value = row[field.DocumentElement.GetAttribute("name")];
-					}
-
-					row[(string)entry.Key] = value;
+					string sourceField = (string)sourceFields[entry.Key];
+					row[(string)entry.Key] = sourceField == null ? entry.Value : row[sourceField];
 				}
 			}
 
