@@ -161,7 +161,7 @@ namespace Sage.Data.Pervasive
             {
                 // We have to start by pulling out all the junk ... stuff like @@table.
 
-                string outtable = table;
+                string outtable = table.Trim();
 
                 if (outtable.StartsWith("@@"))
                 {
@@ -197,7 +197,7 @@ namespace Sage.Data.Pervasive
 
         private void GetWhereLogic(StoredProcedure rawProc)
         {
-            Regex r = new Regex(@"(?i)WHERE[ ]+(?'whereclause'.*)[ ]+ORDER BY[ ]+(?'orderbyclause'.*)|(?i)WHERE[ ]+(?'whereclause'.*)");
+            Regex r = new Regex(@"(?i)WHERE[ ]+(?'whereclause'.*)[ ]+ORDER BY[ ]+(?'orderbyclause'.*)|(?i)WHERE[ ]+(?'whereclause'.*)|(?i)ORDER BY[ ]+(?'orderbyclause'.*)");
 
             Match m = r.Match(rawProc.RawText);
 
@@ -222,7 +222,7 @@ namespace Sage.Data.Pervasive
 
         private void GetSelectValue(StoredProcedure rawProc)
         {
-            Regex r = new Regex(@"(?i)SELECT (?'lock'AND LOCK |)[ ]*(?'distinct'DISTINCT)[ ]+(?'selectfields'.*)[ ]+FROM[ ]+(?'tables'[@<>a-zA-Z0-9_/', ]*)[ ]+WHERE |(?i)SELECT (?'lock'AND LOCK |)[ ]*(?'selectfields'.*)[ ]+FROM[ ]+(?'tables'[@<>a-zA-Z0-9_/', ]*)[ ]+WHERE |(?i)SELECT (?'lock'AND LOCK |)[ ]*(?'selectfields'.*)[ ]+FROM[ ]+(?'tables'[@<>a-zA-Z0-9_/', ]*)|(?i)(?'lock'UNLOCK)[ ]+(?'tables'[@<>a-zA-Z0-9_/', ]*)");
+            Regex r = new Regex(@"(?i)SELECT (?'lock'AND LOCK |)[ ]*(?'distinct'DISTINCT)[ ]+(?'selectfields'.*)[ ]+FROM[ ]+(?'tables'[@<>a-zA-Z0-9_/', ]*)[ ]+WHERE |(?i)SELECT (?'lock'AND LOCK |)[ ]*(?'selectfields'.*)[ ]+FROM[ ]+(?'tables'[@<>a-zA-Z0-9_/', ]*)[ ]+WHERE |(?i)SELECT (?'lock'AND LOCK |)[ ]*(?'selectfields'.*)[ ]+FROM[ ]+(?'tables'[@<>a-zA-Z0-9_/', ]*)[ ]+ORDER BY |(?i)SELECT (?'lock'AND LOCK |)[ ]*(?'selectfields'.*)[ ]+FROM[ ]+(?'tables'[@<>a-zA-Z0-9_/', ]*)|(?i)(?'lock'UNLOCK)[ ]+(?'tables'[@<>a-zA-Z0-9_/', ]*)");
 
             Match m = r.Match(rawProc.RawText);
 

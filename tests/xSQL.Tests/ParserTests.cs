@@ -28,14 +28,16 @@ namespace xSQL.Tests
 			"\n" +
 			"CREATE PROCEDURE Drop (@Id Int32) AS DELETE FROM Customers WHERE Id = @Id\n" +
 			"\n" +
-			"CREATE PROCEDURE NewFile () AS CREATE FILE \"C:\\data\\new.btr\" WITH \"Customers\"\n";
+			"CREATE PROCEDURE NewFile () AS CREATE FILE \"C:\\data\\new.btr\" WITH \"Customers\"\n" +
+			"\n" +
+			"CREATE PROCEDURE Sorted (@Tbl String) AS SELECT Name FROM Customers, @Tbl<Customers> ORDER BY Name DESC\n";
 
 		[Fact]
 		public void ParsesEachPartOfTheProcedures()
 		{
 			ArrayList procedures = new xSQLController().Parse(Script);
 
-			Assert.Equal(8, procedures.Count);
+			Assert.Equal(9, procedures.Count);
 			foreach (StoredProcedure procedure in procedures)
 			{
 				Assert.True(procedure.Valid, procedure.Name + ": " + procedure.Errors);
@@ -84,6 +86,10 @@ namespace xSQL.Tests
 			Assert.Equal(StoredProcedure.QueryType.CREATE, create.TypeOfQuery);
 			Assert.Equal("C:\\data\\new.btr", create.FileName);
 			Assert.Equal("Customers", create.DictionaryName);
+
+			StoredProcedure sorted = (StoredProcedure)procedures[8];
+			Assert.Equal(new string[] { "Customers", "__paramTbl<Customers>" }, sorted.TableNames.ToArray(typeof(string)));
+			Assert.Equal("Name DESC", sorted.OrderByClause);
 		}
 
 		[Theory]
