@@ -338,7 +338,7 @@ namespace Sage.Data.Pervasive
 		private string GetAggregateFunction(string tableName, StringCollection selectFields, ref bool strictCount)
 		{
 			strictCount = false;
-			string aggreagationCode = "";
+			string aggregationCode = "";
 
 			if (_sourceProcedure.Aggregate != StoredProcedure.AggregateFunction.NONE)
 			{
@@ -379,10 +379,10 @@ namespace Sage.Data.Pervasive
 							_sourceProcedure.ErrorList.Add(string.Format( "{0} is not a valid type. {1} cannot be used with {2}.", fieldInfo.DataType, fieldName, _sourceProcedure.Aggregate.ToString()));
 							break;
 						}
-						aggreagationCode = string.Format("Aggregates.{0}(returnvalue, (string)selectFields[0]);", _sourceProcedure.Aggregate.ToString());
+						aggregationCode = string.Format("Aggregates.{0}(returnvalue, (string)selectFields[0]);", _sourceProcedure.Aggregate.ToString());
 						break;
 					case StoredProcedure.AggregateFunction.COUNT:
-						aggreagationCode = "Aggregates.COUNT(returnvalue);";
+						aggregationCode = "Aggregates.COUNT(returnvalue);";
 						strictCount = (_sourceProcedure.WhereClause.Length == 0);
 						break;
 					default:
@@ -390,7 +390,7 @@ namespace Sage.Data.Pervasive
 				}
 
 			}
-			return aggreagationCode;
+			return aggregationCode;
 		}
 
 		private StoredProcedure _sourceProcedure = null;

@@ -210,10 +210,10 @@ namespace Sage.Data.Pervasive
             // Trip out our parameter "__param" place holders in the where clause, if any
             foreach (SQLParameter para in rawProc.Parameters)
             {
-                string pathname = para.Name;
-                pathname = pathname.Replace("__param", "@");
+                string paramname = para.Name;
+                paramname = paramname.Replace("__param", "@");
 
-                rawProc.WhereClause = rawProc.WhereClause.Replace(pathname, para.Name);
+                rawProc.WhereClause = rawProc.WhereClause.Replace(paramname, para.Name);
             }
 
             // Escape the double qoutes
