@@ -127,7 +127,7 @@ namespace Sage.Data.Pervasive
         /// <returns></returns>
         private Type GetType(string typestring)
         {
-            Type newtype = Type.GetType(typestring);
+            Type newtype;
 
             //
             // First detect whether this isa a .net convention or possibly an SQL convention
