@@ -5,7 +5,7 @@ using Xunit;
 namespace xSQL.Tests
 {
 	//
-	// Job 11: the example runs the chain on its sample database and script
+	// The example program runs the chain on its sample database and script
 	//
 	public class ExampleTests
 	{

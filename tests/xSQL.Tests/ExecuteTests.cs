@@ -10,7 +10,7 @@ using Xunit;
 namespace xSQL.Tests
 {
 	//
-	// Jobs 2 to 9: GenerateCode, Compile and StoredProcedure.Execute, with the stand-in data bridge
+	// GenerateCode, Compile and StoredProcedure.Execute, with the stand-in data bridge
 	//
 	public class ExecuteTests
 	{

@@ -7,7 +7,7 @@ using Xunit;
 namespace xSQL.Tests
 {
 	//
-	// Job 1: parsing a script; job 10: regexhelper
+	// Parsing a script, and regexhelper
 	//
 	public class ParserTests
 	{
